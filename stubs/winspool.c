@@ -7,7 +7,6 @@
 #include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
-#include <string.h>
 
 typedef struct { char *name; int job; } Printer;
 typedef struct { const uint16_t *pDocName, *pOutputFile, *pDataType; } DOC_INFO_1;
