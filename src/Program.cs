@@ -11,6 +11,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.Text;
 
 /// <summary>
@@ -147,13 +148,14 @@ public class Program {
                     e.Graphics.DrawString(cleanLine, usedFont, brush, 2, y);
                     y += fontHeight;
                     lineIdx++;
+                    // A line that would run past the bottom margin goes to the next page.
+                    if (y + fontHeight > e.MarginBounds.Bottom) break;
                 }
-                // All lines have already been drawn by the loop above, so the job is a single
-                // page.
-                e.HasMorePages = false;
+                // Lines left over make another page, which starts at the carried-over lineIdx.
+                e.HasMorePages = lineIdx < lines.Length;
             };
-            // Print raises PrintPage and returns after it; any exception from setup or drawing
-            // lands in the catch and yields exit code 5.
+            // Print raises PrintPage for each page and returns after the last; any exception from
+            // setup or drawing lands in the catch and yields exit code 5.
             pd.Print();
             return 0;
         }
@@ -195,7 +197,7 @@ public class Program {
         if (useGdi) {
             string text = File.ReadAllText(filePath, Encoding.UTF8);
             // A font size is read only when an argument follows the file path.
-            float fontSize = args.Length > offset + 2 ? float.Parse(args[offset + 2]) : 8.5f; // Default fine GDI font size
+            float fontSize = args.Length > offset + 2 ? float.Parse(args[offset + 2], CultureInfo.InvariantCulture) : 8.5f; // Default fine GDI font size
             return SendGdi(printerName, text, fontSize);
         }
         else {
