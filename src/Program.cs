@@ -132,7 +132,7 @@ public class Program {
                 float y = 5;
                 // Every line moves down by the font's height plus 1.5 page units. Drawing starts
                 // at x = 2 and y = 5.
-                float fontHeight = font.GetHeight(e.Graphics) + 1.5f; // Tighter compact spacing
+                float lineHeight = font.GetHeight(e.Graphics) + 1.5f; // Tighter compact spacing
 
                 while (lineIdx < lines.Length) {
                     string currentLine = lines[lineIdx];
@@ -146,10 +146,10 @@ public class Program {
                     string cleanLine = currentLine.Replace("[B]", "").Replace("[/B]", "");
 
                     e.Graphics.DrawString(cleanLine, usedFont, brush, 2, y);
-                    y += fontHeight;
+                    y += lineHeight;
                     lineIdx++;
                     // A line that would run past the bottom margin goes to the next page.
-                    if (y + fontHeight > e.MarginBounds.Bottom) break;
+                    if (y + lineHeight > e.MarginBounds.Bottom) break;
                 }
                 // Lines left over make another page, which starts at the carried-over lineIdx.
                 e.HasMorePages = lineIdx < lines.Length;
