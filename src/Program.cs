@@ -128,7 +128,6 @@ public class Program {
                 // Fallback 8.5pt if none provided
                 Font font = new Font("Lucida Console", fontSize > 0 ? fontSize : 8.5f, FontStyle.Regular);
                 Font boldFont = new Font("Lucida Console", fontSize > 0 ? fontSize : 8.5f, FontStyle.Bold);
-                Brush brush = Brushes.Black;
                 float y = 5;
                 // Every line moves down by the font's height plus 1.5 page units. Drawing starts
                 // at x = 2 and y = 5.
@@ -145,7 +144,7 @@ public class Program {
                     // Clean tags for rendering
                     string cleanLine = currentLine.Replace("[B]", "").Replace("[/B]", "");
 
-                    e.Graphics.DrawString(cleanLine, usedFont, brush, 2, y);
+                    e.Graphics.DrawString(cleanLine, usedFont, Brushes.Black, 2, y);
                     y += lineHeight;
                     lineIdx++;
                     // A line that would run past the bottom margin goes to the next page.
